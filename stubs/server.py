@@ -65,7 +65,7 @@ def handler(site):
             self.wfile.write(raw)
 
         def do_GET(self):
-            if self.path.split("#")[0] != "/":
+            if self.path != "/":
                 return self.send(404, {"error": "not found"})
             page = "<!doctype html><title>DravoRia (stand-in)</title><h1>Print-agent token</h1><p><code>%s</code></p>" % site.token
             self.send(200, page.encode(), "text/html; charset=utf-8")
