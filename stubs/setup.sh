@@ -1,7 +1,8 @@
 # Sourced by stubs/start.sh and tests/run.sh (not a stand-in itself): installs what the bridge needs
 # when it is missing, starts the printer stand-in (stubs/printers.sh), a screen (Xvfb) when there is
 # none, and the website stand-in (stubs/server.py), whose address, token and queue it exports as
-# STUB_URL, STUB_TOKEN and STUB_QUEUE; the stand-in's own output goes on to the terminal.
+# STUB_URL, STUB_TOKEN and STUB_QUEUE; its output goes on to the terminal, and it stops when the
+# calling script exits.
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 [ "$(id -u)" = 0 ] && as_root= || as_root=sudo
 packages="mono-devel libgdiplus xvfb xauth cups printer-driver-cups-pdf ca-certificates-mono"
@@ -19,6 +20,7 @@ pkill -f "stubs/server.py" || true
 export STUB_QUEUE=${STUB_QUEUE:-$(mktemp -d)} STUB_URL=https://localhost:8443
 stub_log=$(mktemp)
 python3 "$stubs/server.py" --queue "$STUB_QUEUE" | tee "$stub_log" &
+trap 'pkill -f "$stubs/server.py"' EXIT
 for i in $(seq 100); do grep -q '^Certificate: ' "$stub_log" && break; sleep 0.1; done
 export STUB_TOKEN=$(sed -n 's/^Token: //p' "$stub_log")
 # Mono trusts the stand-in's self-signed certificate once it is in the user's store.

@@ -4,7 +4,6 @@
 set -e
 cd "$(dirname "$0")/.."
 source stubs/setup.sh
-trap 'pkill -f "$stubs/server.py"' EXIT
 cp stubs/label-job.json stubs/receipt-job.json "$STUB_QUEUE"/
 dotnet build src -c Release -nologo -v q
 echo "In the window, enter the website $STUB_URL and the token $STUB_TOKEN, then Save settings and Start bridge."

@@ -3,6 +3,5 @@
 set -e
 cd "$(dirname "$0")/.."
 source stubs/setup.sh
-trap 'pkill -f "$stubs/server.py"' EXIT
 dotnet build tests -c Release -nologo -v q
 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Release/net48/QualaVo.Tests.dll
