@@ -174,10 +174,11 @@ namespace QualaVo
             catch (Exception ex) { UpdateStatus(ex is InvalidOperationException ? ex.Message : "Windows could not complete that action (" + ex.GetType().Name + ")."); }
         }
 
-        private void UpdateStatus(string message)
+        private void UpdateStatus(string message, bool record = true)
         {
             status.Text = message;
-            log.Items.Insert(0, DateTime.Now.ToShortTimeString() + "  " + message);
+            // A refresh that keeps the current status (after a poll or review) adds no log entry.
+            if (record) log.Items.Insert(0, DateTime.Now.ToShortTimeString() + "  " + message);
             while (log.Items.Count > 30) log.Items.RemoveAt(log.Items.Count - 1);
             // Confirm and retry need a hold, no poll in progress and readable storage. Connection
             // fields stay locked while running or busy.
@@ -343,7 +344,7 @@ namespace QualaVo
                 UpdateStatus(pending.Id != "" ? "Paused: a job needs review. Do not reprint until you check the printer." :
                     (ex is InvalidOperationException ? ex.Message : "Connection failed. Check the website and start again."));
             }
-            finally { busy = false; UpdateStatus(status.Text); }
+            finally { busy = false; UpdateStatus(status.Text, false); }
         }
 
         private async Task Complete(Api api, bool ok)
@@ -387,7 +388,7 @@ namespace QualaVo
             {
                 UpdateStatus("Could not update the pending job. Review its status in DravoRia Settings before retrying.");
             }
-            finally { busy = false; UpdateStatus(status.Text); }
+            finally { busy = false; UpdateStatus(status.Text, false); }
         }
         private void ClearHold()
         {
