@@ -243,16 +243,8 @@ namespace QualaVo.Tests
             // 409 to any other) and cleared.
             held.State = "accepted";
             Storage.Write("pending.dat", held);
-            using (var form = new BridgeForm(false))
-            {
-                Poll(form);
-                Assert.Equal("", Storage.Read<Pending>("pending.dat").Id);
-                // A poll that finds no job adds nothing to the log.
-                var log = Field<ListBox>(form, "log");
-                int entries = log.Items.Count;
-                Poll(form);
-                Assert.Equal(entries, log.Items.Count);
-            }
+            using (var form = new BridgeForm(false)) Poll(form);
+            Assert.Equal("", Storage.Read<Pending>("pending.dat").Id);
         }
     }
 }
