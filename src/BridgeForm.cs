@@ -304,7 +304,7 @@ namespace QualaVo
             {
                 using (var api = new Api(config))
                 {
-                    var job = (Dictionary<string, object>)null;
+                    Dictionary<string, object> job = null;
                     // A saved hold always takes priority over claiming new work. Only a job
                     // recorded as "accepted" by this same server and token is reported as done.
                     // Any other state stops here for operator review instead of reprinting.
